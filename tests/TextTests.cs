@@ -208,6 +208,17 @@ public class TextTests
 		// Not saturated: strict queries wait, the pass goes on.
 		Assert.NotSame(Strict, Mixer.Pop());
 		Assert.Equal(3, Mixer.InitialQueriesProcessed);
+
+		// Once every pass is out, the strict query goes out last and the mixer runs empty.
+		Query Last = null;
+		for (int i = 0; i < 100 && !Mixer.IsCompletelyEmpty; i++)
+		{
+			Last = Mixer.Pop();
+			if (Last == null)
+				Mixer.ProceedWithNextPass();
+		}
+		Assert.Same(Strict, Last);
+		Assert.True(Mixer.IsCompletelyEmpty);
 	}
 
 	static string Temp(string Extension, string Contents)

@@ -89,6 +89,10 @@ namespace Queries
 					}
 				}
 
+				// Once every pass is out, the strict queries left go out too, so the mixer runs empty.
+				if( !this.Halt && this.StrictFragmentQueries.Count != 0 )
+					return( this.StrictFragmentQueries.Dequeue() as Query );
+
 				return null;
 			}
 		}

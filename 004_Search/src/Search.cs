@@ -139,7 +139,10 @@ namespace Search
 			// An internal call on normal completion keeps the Complete stage; only an outside
 			// cancel sets Canceled.
 			if (bOutside)
+			{
 				m_Stage				= SearchStage.Canceled;
+				m_SearchStageCallback(m_ClientSearchID, m_MasterDocument.Guid, m_Stage);
+			}
 		}
 
 		private void RemoveStuckRequests(int SourceIndex)

@@ -3,7 +3,7 @@ using System.Collections;
 using System.Threading;
 
 using RemotingTypes;
-using QueryBuilder;
+using Queries;
 using Tracing;
 using Utils;
 
@@ -96,7 +96,7 @@ namespace Search
       }
 
       // A finished search frees a slot; the collection runs before the next searches are started.
-      if(Stage == SearchStage.Finished)
+      if(Stage == SearchStage.Complete)
       {
         GC.Collect();
         InitiateNextSearches();

@@ -30,7 +30,7 @@ namespace Search
 					Request.Results[i] = new LocalResult(Request, i + 1, fnames[i]);
 				}
 			} catch (Exception ex) {
-				error = Tracer.ErrorFromException("Unknown Error in DotLuceneDatabase.DoSearch", ex);
+				error = Broker.ErrorFromException("Unknown Error in DotLuceneDatabase.DoSearch", ex);
 			}
 			// Runs on success and failure alike, so the caller always hears back; error stays null
 			// unless the search threw.
