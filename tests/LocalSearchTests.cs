@@ -81,7 +81,7 @@ public class LocalSearchTests
 		return Path.Combine(Root, Name + "-index");
 	}
 
-	static SearchOptions Options()
+	public static SearchOptions Options()
 	{
 		SearchOptions Options = new SearchOptions();
 		Options.MinCommonAreaLength = 4;

@@ -65,7 +65,7 @@ public class WebSearchTests : IDisposable
 
 		public Listener(int SearchID, params Source[] Sources)
 		{
-			Search = new Search.Search("client", SearchID, new MasterDocument("m1", Master), Options(), Sources);
+			Search = new Search.Search("client", SearchID, new MasterDocument("m1", Master), LocalSearchTests.Options(), Sources);
 			Search.SetCallbacks(
 				delegate(string sMaster, string sDocument) { Documents.Add(Search.Documents[sDocument]); },
 				delegate(string sSearch, string sMaster, SearchStage Stage) { Stages.Add(Stage); },
@@ -80,15 +80,6 @@ public class WebSearchTests : IDisposable
 	}
 
 	public const string Master = LocalSearchTests.Lighthouse + LocalSearchTests.Copied + ". Children listened to his stories.";
-
-	static SearchOptions Options()
-	{
-		SearchOptions Options = new SearchOptions();
-		Options.MinCommonAreaLength = 4;
-		Options.MinimalReportedPR = 10;
-		Options.SaturationThreshold = 100;
-		return Options;
-	}
 
 	readonly HttpListener Server = new HttpListener();
 	readonly string Base;

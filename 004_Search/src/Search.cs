@@ -137,7 +137,7 @@ namespace Search
 				m_SubmitQueriesEvent.Set();
 
 			// An internal call on normal completion keeps the Complete stage; only an outside
-			// cancel sets Canceled.
+			// cancel sets Canceled, and reports it.
 			if (bOutside)
 			{
 				m_Stage				= SearchStage.Canceled;
