@@ -15,9 +15,14 @@ public class WebSearchTests : IDisposable
 {
 	public class Engine : SearchEngineSource
 	{
-		public string Page;
+		public readonly string Page;
 		public int Throw;
 		public bool Retry;
+
+		public Engine(string Page)
+		{
+			this.Page = Page;
+		}
 
 		public override string SourceName { get { return "Test engine"; } }
 
@@ -174,8 +179,7 @@ public class WebSearchTests : IDisposable
 	public void CopiedWebDocumentIsReportedAndTracked()
 	{
 		int SearchID = NewSearchID();
-		Engine Engine = new Engine();
-		Engine.Page = Base + "results/good";
+		Engine Engine = new Engine(Base + "results/good");
 		Listener Search = new Listener(SearchID, Engine);
 
 		Assert.Empty(Search.Errors);
@@ -218,8 +222,7 @@ public class WebSearchTests : IDisposable
 	public void RejectedAndMissingDocumentsAreErrorsSavedAsNotFetched()
 	{
 		int SearchID = NewSearchID();
-		Engine Engine = new Engine();
-		Engine.Page = Base + "results/bad";
+		Engine Engine = new Engine(Base + "results/bad");
 		Listener Search = new Listener(SearchID, Engine);
 
 		Assert.Empty(Search.Documents);
@@ -236,8 +239,7 @@ public class WebSearchTests : IDisposable
 	public void ResultsPageErrorsAreRetriedOrAborted()
 	{
 		int SearchID = NewSearchID();
-		Engine Engine = new Engine();
-		Engine.Page = Base + "results/good";
+		Engine Engine = new Engine(Base + "results/good");
 		Engine.Throw = 1;
 		Engine.Retry = true;
 		Listener Search = new Listener(SearchID, Engine);
@@ -253,8 +255,7 @@ public class WebSearchTests : IDisposable
 			((bool)Row["successfullyfetched"] ? Fetched : Failed).Add(Row["query"]);
 		Assert.Contains(Assert.Single(Failed), Fetched.ToArray());
 
-		Engine = new Engine();
-		Engine.Page = Base + "results/good";
+		Engine = new Engine(Base + "results/good");
 		Engine.Throw = 1000;
 		Search = new Listener(NewSearchID(), Engine);
 		Assert.Empty(Search.Documents);
