@@ -257,9 +257,13 @@ public class WebSearchTests : IDisposable
 
 		Engine = new Engine(Base + "results/good");
 		Engine.Throw = 1000;
-		Search = new Listener(NewSearchID(), Engine);
+		SearchID = NewSearchID();
+		Search = new Listener(SearchID, Engine);
 		Assert.Empty(Search.Documents);
-		Assert.Contains(Search.Errors.ToArray(), e => ((string)e).Contains("Search source error, aborting request. Results page not understood"));
+		string Aborted = (string)Array.Find(Search.Errors.ToArray(), e => ((string)e).Contains("Search source error, aborting request. Results page not understood"));
+		Assert.NotNull(Aborted);
+		// The error names the request, by the ID of its tracking row.
+		Assert.Contains(Rows("TrackingQueryInfo", SearchID, 1).ToArray(), Row => Aborted.Contains("[RequestID: " + ((Hashtable)Row)["id"] + "]"));
 	}
 
 	[Fact]

@@ -21,7 +21,7 @@ namespace Tracing
 		/// Gives the search ID as an extra field next to the base entry's data; FieldNames lists
 		/// the names in the same order.
 		/// </summary>
-		protected object[] FieldValues
+		protected override object[] FieldValues
 		{
 			get
 			{
@@ -32,7 +32,7 @@ namespace Tracing
 			}
 		}
 
-		protected string[] FieldNames
+		protected override string[] FieldNames
 		{
 			get
 			{
@@ -64,7 +64,7 @@ namespace Tracing
 		/// <summary>
 		/// Same layout as SearchEntry, with one field holding the request ID instead.
 		/// </summary>
-		protected object[] FieldValues
+		protected override object[] FieldValues
 		{
 			get
 			{
@@ -75,7 +75,7 @@ namespace Tracing
 			}
 		}
 
-		protected string[] FieldNames
+		protected override string[] FieldNames
 		{
 			get
 			{

@@ -43,11 +43,31 @@ namespace Tracing
 		}
 
 		/// <summary>
-		/// The entry on one line, each inner entry below it, indented one tab deeper.
+		/// Extra fields that a kind of entry carries next to the message; FieldNames lists their
+		/// names in the same order. A plain entry has none.
+		/// </summary>
+		protected virtual object[] FieldValues
+		{
+			get { return new object[0]; }
+		}
+
+		protected virtual string[] FieldNames
+		{
+			get { return new string[0]; }
+		}
+
+		/// <summary>
+		/// The entry on one line, its fields after the message, each inner entry below it,
+		/// indented one tab deeper.
 		/// </summary>
 		public override string ToString()
 		{
 			string sText = Severity + ": " + Message;
+
+			object[] Values = FieldValues;
+			string[] Names = FieldNames;
+			for (int i = 0; i < Names.Length; i++)
+				sText += " [" + Names[i] + ": " + Values[i] + "]";
 
 			if (Inner != null)
 				sText += Environment.NewLine + "\t" + Inner.ToString().Replace(Environment.NewLine, Environment.NewLine + "\t");
