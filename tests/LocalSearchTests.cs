@@ -66,7 +66,7 @@ public class LocalSearchTests
 	public const string Cranes = "Thousands of migrating cranes gathered along the frozen river each evening, calling loudly while farmers watched from distant hills";
 
 	static readonly string Root = Path.Combine(Path.GetTempPath(), "local-search-" + Guid.NewGuid().ToString("N"));
-	static readonly string IndexA = Index("A", "copy.txt", "Our garden club met on Sunday. " + Copied + ". Then everybody went home for tea.",
+	public static readonly string IndexA = Index("A", "copy.txt", "Our garden club met on Sunday. " + Copied + ". Then everybody went home for tea.",
 		"unrelated.txt", TextTests.Unrelated + " Nobody mentioned any lighthouse keeper or a lamp at all.");
 	static readonly string IndexB = Index("B", "cranes.html", "<html><body><p>Field notes.</p><p>" + Cranes + ".</p></body></html>",
 		"weather.txt", "Rain is expected on the coast tomorrow, with strong winds in the afternoon.");

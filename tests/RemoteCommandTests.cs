@@ -4,6 +4,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
+using LocalSearch;
 using RemoteCommandHelper;
 using RemotingTypes;
 using Xunit;
@@ -33,7 +34,7 @@ public class RemoteCommandTests
 	/// <summary>
 	/// Two connected proxies over loopback, the server end's receiver first.
 	/// </summary>
-	static object[] Connect(object ServerReceiver, object ClientReceiver)
+	static object[] Connect(object ServerReceiver, object ClientReceiver, object ServerProxy = null, Type ClientCalls = null)
 	{
 		TcpListener Listener = new TcpListener(IPAddress.Loopback, 0);
 		Listener.Start();
@@ -42,8 +43,8 @@ public class RemoteCommandTests
 		Socket Server = Listener.AcceptSocket();
 		Listener.Stop();
 
-		object ServerProxy = CProxyFactory.CreateProxy(new Type[] { typeof(IClientSearch) });
-		object ClientProxy = CProxyFactory.CreateProxy(new Type[] { typeof(IClientSearch) });
+		ServerProxy = ServerProxy ?? CProxyFactory.CreateProxy(new Type[] { typeof(IClientSearch) });
+		object ClientProxy = CProxyFactory.CreateProxy(new Type[] { ClientCalls ?? typeof(IClientSearch) });
 		Task ServerSide = Task.Run(() => CInvokeManager.AddConnection(Server, ServerProxy, ServerReceiver, true));
 		CInvokeManager.AddConnection(Client, ClientProxy, ClientReceiver, false);
 		ServerSide.Wait();
@@ -108,6 +109,38 @@ public class RemoteCommandTests
 			Assert.True(ServerReceiver.Gone.WaitOne(5000));
 			Assert.NotEmpty(Errors);
 			Assert.Equal(0UL, CInvokeManager.GetTotalBytesReceived(Proxies[1]));
+		}
+		finally
+		{
+			CInvokeManager.ReportRemotingError = null;
+		}
+	}
+
+	[Fact]
+	public void SearchServerHearsItsClientDisconnect()
+	{
+		ArrayList Errors = ArrayList.Synchronized(new ArrayList());
+		CInvokeManager.ReportRemotingError = delegate(Exception e) { Errors.Add(e); };
+		try
+		{
+			object ServerProxy = CProxyFactory.CreateProxy(new Type[] { typeof(IClientSearch) });
+			LocalServerStub Server = new LocalServerStub(ServerProxy, new string[] { LocalSearchTests.IndexA }, new string[] { "A" });
+			Receiver Client = new Receiver();
+			object[] Proxies = Connect(Server, Client, ServerProxy, typeof(IServerSearch));
+
+			((IServerSearch)Proxies[1]).InitiateSession("session", new MasterDocument[] { new MasterDocument("m1", LocalSearchTests.Copied) }, LocalSearchTests.Options(), null);
+			Func<bool> Complete = () => Array.Exists(Client.Calls.ToArray(), c => c is object[] && SearchStage.Complete.Equals(((object[])c)[2]));
+			for (int i = 0; i < 1200 && !Complete(); i++)
+				Thread.Sleep(50);
+			Assert.True(Complete());
+			Assert.True(CInvokeManager.GetTotalBytesReceived(Proxies[0]) > 0);
+
+			CInvokeManager.Disconnect(Proxies[1]);
+			Assert.True(Client.Gone.WaitOne(5000));
+			for (int i = 0; i < 100 && CInvokeManager.GetTotalBytesReceived(Proxies[0]) > 0; i++)
+				Thread.Sleep(50);
+			Assert.Equal(0UL, CInvokeManager.GetTotalBytesReceived(Proxies[0]));
+			Assert.Empty(Errors);
 		}
 		finally
 		{

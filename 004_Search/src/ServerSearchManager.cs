@@ -108,6 +108,18 @@ namespace Search
       Broker.Write(Entry);
     }
 
+    public void Disconnected(Object Sender, bool bGraceful)
+    {
+      lock(this)
+        m_Client = null;
+
+      lock(m_Searches)
+        foreach(Search Search in m_Searches.Values)
+          Search.Interrupt();
+
+      RemoveManager(this);
+    }
+
     // Others
 
     static protected ArrayList m_Managers = new ArrayList();
