@@ -149,6 +149,11 @@ public class TextTests
 		// The first pass asks for the middle of the text.
 		string Middle = ((Query)((Queue)Passes[0]).Peek()).ToString().Trim('"');
 		Assert.Contains("Sentence number 10 ", Middle);
+
+		// A text with no words gives one empty pass, and a mixer that is empty at once.
+		QueryBuilder Empty = new QueryBuilder(" - ");
+		Assert.Empty((Queue)Assert.Single(Empty.FragmentQueryPasses));
+		Assert.True(new QueryMixer(Empty, null).IsCompletelyEmpty);
 	}
 
 	[Fact]

@@ -85,9 +85,9 @@ namespace Queries
 			if( ExpansionAmount == 0 )
 				ExpansionAmount = 1;
 
-			// An end is left in place when growing it would reach index 0 or run past the last
-			// word.
-			bool IsLowBound = ( Fragment.FirstWordIndex - ExpansionAmount <= 0 );
+			// An end is left in place when growing it would run before the first word or past the
+			// last word.
+			bool IsLowBound = ( Fragment.FirstWordIndex - ExpansionAmount < 0 );
 			bool IsTopBound = ( Fragment.LastWordIndex + ExpansionAmount >= this.Extractor.WordsMap.Count );
 
 			// Fails only when neither end can grow.
@@ -193,7 +193,7 @@ namespace Queries
 			}
 
 			this.m_FragmentQueryPasses = new ArrayList();
-			// The index range is -1 to -1 when no words exist.
+			// The index range is 0 to -1 when no words exist, which leaves one empty pass.
 			this.Shatter( 0, 0, this.m_Fragments.Count - 1 );
 		}
 
@@ -209,6 +209,9 @@ namespace Queries
 			// Depths are visited in order, so at most one new pass is needed.
 			if( this.m_FragmentQueryPasses.Count == Depth )
 				this.m_FragmentQueryPasses.Add( new Queue() );
+
+			if( Scope == 0 )
+				return;
 
 			( this.m_FragmentQueryPasses[ Depth ] as Queue ).Enqueue( this.m_Fragments[ MidIndex ] as FragmentQuery );
 

@@ -149,11 +149,13 @@ namespace Queries
 		{
 			get
 			{
-				// Not locked, unlike the other accessors.
-				if( this.InitialFragmentQueries.Count != 0 )
-					return( ( this.InitialFragmentQueries.Peek() as Queue ).Count );
+				lock(this)
+				{
+					if( this.InitialFragmentQueries.Count != 0 )
+						return( ( this.InitialFragmentQueries.Peek() as Queue ).Count );
 
-				return 0;
+					return 0;
+				}
 			}
 		}
 
