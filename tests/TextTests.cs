@@ -1,7 +1,9 @@
 using System;
 using System.Collections;
 using System.IO;
+using System.Linq;
 using System.Text;
+using System.Threading;
 using Queries;
 using RemotingTypes;
 using TextUtilities;
@@ -92,6 +94,48 @@ public class TextTests
 		Assert.Contains("Master", Dump);
 		Assert.Contains("The students copied every answer", Dump);
 		Assert.Contains("the student copying every answers", Dump);
+
+		// The dump leaves the areas in text order, so a longer second area stays second.
+		Comparer = new Comparer(Master + " " + Passage, Suspect + " " + Passage);
+		Comparer.GetCommonAreas(4, out Quoted, out MasterAreas, out SuspectAreas, out Full, out Adjusted, out Quotation);
+		Comparer.GetDump(4);
+		CommonArea[] AfterDump;
+		int FullAfterDump;
+		Comparer.GetCommonAreas(4, out Quoted, out AfterDump, out SuspectAreas, out FullAfterDump, out Adjusted, out Quotation);
+		Assert.Equal(2, AfterDump.Length);
+		Assert.Equal(MasterAreas[0].StartIndex, AfterDump[0].StartIndex);
+		Assert.Equal(Full, FullAfterDump);
+	}
+
+	static int Rating(Extractor Master, string Suspect)
+	{
+		CommonArea[] Quoted, MasterAreas, SuspectAreas;
+		int Full, Adjusted, Quotation;
+		new Comparer(Master, Suspect).GetCommonAreas(4, out Quoted, out MasterAreas, out SuspectAreas, out Full, out Adjusted, out Quotation);
+		return Full;
+	}
+
+	[Fact]
+	public void ComparisonsOfOneMasterOnTwoThreadsKeepTheirOwnResults()
+	{
+		Extractor Master = new Extractor(Before + Passage + After);
+		string[] Suspects = { Unrelated + Passage, Passage + " " + Before };
+		int[] Alone = { Rating(Master, Suspects[0]), Rating(Master, Suspects[1]) }, Wrong = new int[2];
+		Thread[] Threads = new Thread[2];
+		for (int k = 0; k < 2; k++)
+		{
+			int K = k;
+			Threads[k] = new Thread(() =>
+			{
+				for (int i = 0; i < 5000; i++)
+					try { if (Rating(Master, Suspects[K]) != Alone[K]) Wrong[K]++; }
+					catch (Exception) { Wrong[K]++; }
+			});
+			Threads[k].Start();
+		}
+		foreach (Thread Thread in Threads)
+			Thread.Join();
+		Assert.Equal(new int[2], Wrong);
 	}
 
 	[Fact]
@@ -263,5 +307,16 @@ public class TextTests
 		Stream.Position = 5;
 		Assert.Contains("caf\u00e9 cr\u00e8me", Convertor.ConvertToTXT(Stream, "text/html; charset=utf-8"));
 		Assert.Equal("", Convertor.ConvertToTXT(Stream, "image/png"));
+
+		// The temporary file goes once converted; the lock keeps other conversions out meanwhile.
+		string Today = DateTime.Now.ToString("dd-MM-yyyy");
+		Func<int> TemporaryFiles = () => Array.ConvertAll(Directory.GetDirectories(Path.GetTempPath()), d => Path.Combine(d, Today))
+			.Where(Directory.Exists).Sum(d => Directory.GetFiles(d).Length);
+		lock (typeof(Convertor))
+		{
+			int Files = TemporaryFiles();
+			Assert.Contains("caf\u00e9", Convertor.ConvertToTXT(Stream, "text/html"));
+			Assert.Equal(Files, TemporaryFiles());
+		}
 	}
 }

@@ -429,11 +429,11 @@ namespace TextUtilities
 			}
 			finally
 			{
-				Monitor.Exit(Master);
-				// Runs even if the comparison threw, so the master's Word objects do not keep this
-				// suspect's positions. SuspectExtract is null only when its own construction
-				// threw.
+				// Runs even if the comparison threw, and before the master is released, so the
+				// master's Word objects do not keep this suspect's positions. SuspectExtract is null
+				// only when its own construction threw.
 				if (SuspectExtract != null) SuspectExtract.Cleanup();
+				Monitor.Exit(Master);
 			}
 		}
 		public void GetCommonAreas( int MinimumLength, out CommonArea[] QuotedAreas, out CommonArea[] MasterAreas, out CommonArea[] SuspectAreas, out int FullPlagiarismRating, out int AdjustedPlagiarismRating, out int TotalQuotation )
@@ -518,11 +518,12 @@ namespace TextUtilities
 			}
 			// Percentages of master words, rounded. Example: 37 covered words out of 120 give
 			// 30.83, reported as 31.
-			TotalQuotation = (int)Math.Round((float)TotalQuotationLength/MasterExtract.WordsMap.Count*100);
-			FullPlagiarismRating = (int)Math.Round((float)FullCoverage.FlatLength/MasterExtract.WordsMap.Count*100);
+			// A master with no words covers nothing and rates 0.
+			TotalQuotation = (int)Math.Round((float)TotalQuotationLength/Math.Max(MasterExtract.WordsMap.Count, 1)*100);
+			FullPlagiarismRating = (int)Math.Round((float)FullCoverage.FlatLength/Math.Max(MasterExtract.WordsMap.Count, 1)*100);
 			// Character-based: covered characters over the whole master text length, including
 			// text outside any word.
-			AdjustedPlagiarismRating = (int)Math.Round((float)CleanCoverage.FlatLength/MasterExtract.Text.Length*100);
+			AdjustedPlagiarismRating = (int)Math.Round((float)CleanCoverage.FlatLength/Math.Max(MasterExtract.Text.Length, 1)*100);
 			QuotedAreas = (QuotedAreaList.ToArray(typeof(CommonArea)) as CommonArea[]);
 			MasterAreas = (MasterAreaList.ToArray(typeof(CommonArea)) as CommonArea[]);
 			SuspectAreas = (SuspectAreaList.ToArray(typeof(CommonArea)) as CommonArea[]);
@@ -729,11 +730,12 @@ namespace TextUtilities
 		public string GetDump(int MinimumLength)
 		{
 			string Output = "";
-			// Sorts FinalSequenceList in place by length. This replaces the master-position order
-			// that GetCommonAreas relies on for AreaFlatCounter.
-			FinalSequenceList.Sort();
+			// Sorts a copy by length, so FinalSequenceList keeps the master-position order that
+			// GetCommonAreas relies on for AreaFlatCounter.
+			ArrayList ByLength = (ArrayList)FinalSequenceList.Clone();
+			ByLength.Sort();
 			ArrayList NotTooSmall = new ArrayList();
-			foreach ( CommonSequence CSeq in FinalSequenceList )
+			foreach ( CommonSequence CSeq in ByLength )
 			{
 				if ( ( CSeq.MasterLength > MinimumLength ) || ( CSeq.SuspectLength > MinimumLength))
 				{

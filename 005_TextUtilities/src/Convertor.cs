@@ -53,9 +53,10 @@ namespace TextUtilities
 				do
 				{
 					//Create file
+					FileStream f = null;
 					try
 					{
-						FileStream f = new FileStream(fileName, FileMode.Create);
+						f = new FileStream(fileName, FileMode.Create);
 						BinaryWriter w = new BinaryWriter(f);
 						w.Write(bytes);
 						f.Close();
@@ -64,12 +65,20 @@ namespace TextUtilities
 					}
 					catch (IOException ie)
 					{
+						if (f != null) f.Close();
 						Tracing.Broker.Write(Tracing.Broker.ErrorFromException("Error creating temporary file in Convertor", ie, Tracing.Severity.Error));
 						i++;
 					}
 				} while (i<10);
 				if (i>=10) throw new Exception("Failed to create temporary file in Convertor");
-				return ConvertToTXT(fileName);
+				try
+				{
+					return ConvertToTXT(fileName);
+				}
+				finally
+				{
+					File.Delete(fileName);
+				}
 			}
 		}
 	}
