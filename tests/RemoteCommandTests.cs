@@ -1,7 +1,9 @@
 using System;
 using System.Collections;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.Serialization.Formatters.Binary;
 using System.Threading;
 using System.Threading.Tasks;
 using LocalSearch;
@@ -114,6 +116,23 @@ public class RemoteCommandTests
 		{
 			CInvokeManager.ReportRemotingError = null;
 		}
+	}
+
+	[Fact]
+	public void PeerClosingInTheMiddleOfACommandIsADisconnect()
+	{
+		DisconnectOnly ServerReceiver = new DisconnectOnly(), ClientReceiver = new DisconnectOnly();
+		object[] Proxies = Connect(ServerReceiver, ClientReceiver);
+		Socket Client = ((ObjectTag)Proxies[1]).m_Tag.m_s;
+
+		// A header that announces 100 bytes, 10 of them, then the client sends no more.
+		MemoryStream Header = new MemoryStream();
+		new BinaryFormatter().Serialize(Header, new CCommandDescription(0, 100));
+		Client.Send(Header.ToArray());
+		Client.Send(new byte[10]);
+		Client.Shutdown(SocketShutdown.Send);
+
+		Assert.True(ServerReceiver.Gone.WaitOne(5000));
 	}
 
 	[Fact]

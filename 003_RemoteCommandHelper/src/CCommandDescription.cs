@@ -25,6 +25,7 @@ namespace RemoteCommandHelper
 		public static CCommandDescription Deserialze(byte[] Buf)
 		{
 			BinaryFormatter f = new BinaryFormatter();
+			f.Binder = new CAllowedTypesBinder(typeof(CCommandDescription));
 			MemoryStream s = new MemoryStream(Buf, 0, CCommandDescription.BinaryLen, false);
 			return (CCommandDescription)f.Deserialize(s);
 		}

@@ -1,6 +1,7 @@
 using System;
 using System.Security.Cryptography;
 using System.IO;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Net.Sockets;
 using System.Reflection;
@@ -32,6 +33,30 @@ namespace RemoteCommandHelper
 	}
 
 	/// <summary>
+	/// Lets a BinaryFormatter read only the given types from the peer; strings and arrays of
+	/// primitives need no type and pass as they are.
+	/// </summary>
+	public class CAllowedTypesBinder : SerializationBinder
+	{
+		private Type[] m_AllowedTypes;
+
+		public CAllowedTypesBinder(params Type[] AllowedTypes)
+		{
+			m_AllowedTypes = AllowedTypes;
+		}
+
+		public override Type BindToType(String sAssemblyName, String sTypeName)
+		{
+			foreach(Type t in m_AllowedTypes)
+			{
+				if(t.FullName == sTypeName)
+					return t;
+			}
+			throw new SerializationException("Unexpected type " + sTypeName + " from the peer");
+		}
+	}
+
+	/// <summary>
 	/// Summary description for CInvokeManager.
 	/// </summary>
 	public class CInvokeManager
@@ -53,6 +78,7 @@ namespace RemoteCommandHelper
 			if(bServer == true)//server waits first
 			{
 				BinaryFormatter binary = new BinaryFormatter();
+				binary.Binder = new CAllowedTypesBinder();
 				String sPublicKey = (String)binary.Deserialize(nStream);
 				rpKeyExchange.FromXmlString(sPublicKey);
 			}
@@ -78,6 +104,7 @@ namespace RemoteCommandHelper
 			else
 			{
 				BinaryFormatter f = new BinaryFormatter();
+				f.Binder = new CAllowedTypesBinder();
 				byte[] EncryptedKey = (byte[])f.Deserialize(nStream);
 				byte[] DecryptedKey = rpKeyExchange.Decrypt(EncryptedKey, false);
 				rc.m_Key = DecryptedKey;
@@ -109,9 +136,15 @@ namespace RemoteCommandHelper
 				{
 					if(ot.m_Tag != null)
 					{
-						ot.m_Tag.m_s.Shutdown(SocketShutdown.Send);
-						ot.m_Tag.m_s.Close();
-						ot.m_Tag = null;
+						try
+						{
+							ot.m_Tag.m_s.Shutdown(SocketShutdown.Send);
+						}
+						finally
+						{
+							ot.m_Tag.m_s.Close();
+							ot.m_Tag = null;
+						}
 					}
 				}
 			}
@@ -387,7 +420,6 @@ namespace RemoteCommandHelper
 			try
 			{
 				CallReceiverMethod(rc, "Disconnected", new object[] { rc.m_oSender, bGraceful });
-				RemoveConnection(rc.m_oSender);
 			}
 			catch(System.Exception e)
 			{
@@ -396,6 +428,7 @@ namespace RemoteCommandHelper
 					ReportRemotingError(e);
 				}
 			}
+			RemoveConnection(rc.m_oSender);
 		}
 
 		private static void OnCommandDescriptionReceived(System.IAsyncResult ar)
@@ -425,6 +458,7 @@ namespace RemoteCommandHelper
 	
 				MemoryStream stream = new MemoryStream(ccd.m_Buf, 0, CCommandDescription.BinaryLen, false);
 				BinaryFormatter f = new BinaryFormatter();
+				f.Binder = new CAllowedTypesBinder(typeof(CCommandDescription));
 				CCommandDescription cd = (CCommandDescription)f.Deserialize(stream);
 				ccd.m_iCommandSize = cd.CommandSize;
 				Int32 iStreamLen = Math.Min(cd.CommandSize, CReceiveCommandData.BufSize);
@@ -455,6 +489,12 @@ namespace RemoteCommandHelper
 			{
 				CReceiveCommandData ccd = rc.m_CurrentCommandData;
 				Int32 iBytesReceived = s.EndReceive(ar);
+				if(iBytesReceived == 0)
+				{
+					Tracing.Broker.Write(new Tracing.Entry("Disconnecting because iBytesReceived == 0 in OnCommandReceived", Tracing.Severity.Verbose_1));
+					DisconnectInternal(rc, true);
+					return;
+				}
 				rc.TotalBytesReceived += (ulong)iBytesReceived;
 			
 				ccd.m_Data.Write(ccd.m_Buf, 0, iBytesReceived);

@@ -61,7 +61,7 @@ namespace RemoteCommandHelper
 					{
 						gen.Emit(OpCodes.Dup);
 						gen.Emit(OpCodes.Ldc_I4, i);
-						gen.Emit(OpCodes.Ldarg_S, i + 1); 
+						gen.Emit(OpCodes.Ldarg_S, (byte)(i + 1)); 
 						if(m.GetParameters()[i].ParameterType.IsValueType)
 						{
 							gen.Emit(OpCodes.Box, m.GetParameters()[i].ParameterType);
