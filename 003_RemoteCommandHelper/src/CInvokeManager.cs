@@ -505,9 +505,10 @@ namespace RemoteCommandHelper
 					ccd.m_iBytesReceived = 0;
 					ccd.m_iCommandSize = 0;
 					ccd.m_Data.SetLength(0);
-					s.BeginReceive(ccd.m_Buf, 0, CCommandDescription.BinaryLen, 0, new System.AsyncCallback(OnCommandDescriptionReceived), rc);
-
+					// The next command is received only after this one is handled, so calls arrive in order.
 					CallReceiverMethod(rc, c.m_sMethodName, c.m_Arguments);
+
+					s.BeginReceive(ccd.m_Buf, 0, CCommandDescription.BinaryLen, 0, new System.AsyncCallback(OnCommandDescriptionReceived), rc);
 				}
 				else
 				{
