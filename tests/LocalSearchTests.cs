@@ -15,6 +15,7 @@ public class LocalSearchTests
 	public class Client : IClientSearch
 	{
 		public readonly Hashtable Reports = Hashtable.Synchronized(new Hashtable());
+		public readonly ArrayList Stages = ArrayList.Synchronized(new ArrayList());
 		public LocalServerStub Server;
 		public string InterruptOnStatistics;
 
@@ -28,7 +29,7 @@ public class LocalSearchTests
 			}
 		}
 
-		public void ReportSearchStage(string sSearchID, string sMasterDocumentID, SearchStage Stage) { Of(sMasterDocumentID).Add(Stage); }
+		public void ReportSearchStage(string sSearchID, string sMasterDocumentID, SearchStage Stage) { Of(sMasterDocumentID).Add(Stage); Stages.Add(Stage); }
 		public void ReportDocumentFound(string sClientID, string sMasterDocumentID, FoundDocumentInformation Document) { Of(sMasterDocumentID).Add(Document); }
 		public void ReportSearchStatistics(string sClientID, string sMasterDocumentID, SearchStatistics Statistics)
 		{
@@ -173,5 +174,19 @@ public class LocalSearchTests
 			Client.WaitFor(Master.Guid, SearchStage.Complete);
 			Assert.Single(Client.Found(Master.Guid));
 		}
+	}
+
+	[Fact]
+	public void QueuedSearchesStartTogetherBesideAManagerWithNothingQueued()
+	{
+		Start(new string[] { IndexA });
+		Thread.Sleep(200);
+		Client Client = Start(new string[] { IndexA }, new MasterDocument("m1", Lighthouse + Copied),
+			new MasterDocument("m2", Copied), new MasterDocument("m3", Cranes + ". " + Copied));
+
+		foreach (string m in new string[] { "m1", "m2", "m3" })
+			Client.WaitFor(m, SearchStage.Complete);
+		// All three were started at once, before any of them was complete.
+		Assert.True(Client.Stages.LastIndexOf(SearchStage.InitialQueries) < Client.Stages.IndexOf(SearchStage.Complete));
 	}
 }

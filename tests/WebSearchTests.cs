@@ -127,7 +127,7 @@ public class WebSearchTests : IDisposable
 			switch (Path)
 			{
 				case "/results/good": Body = "<a href=\"" + Base + "doc/copy.html\">1</a> <a href=\"" + Base + "doc/plain.txt\">2</a>"; break;
-				case "/results/bad": Body = "<a href=\"" + Base + "doc/image.png\">1</a> <a href=\"" + Base + "doc/missing.html\">2</a>"; break;
+				case "/results/bad": Body = "<a href=\"" + Base + "doc/image.png\">1</a> <a href=\"" + Base + "doc/missing.html\">2</a> <a href=\"no-address\">3</a>"; break;
 				case "/doc/copy.html": Body = "<html><body><p>Our garden club met on Sunday.</p><p>" + LocalSearchTests.Copied + ".</p></body></html>"; break;
 				case "/doc/plain.txt": Type = "text/plain"; Body = TextTests.Unrelated; break;
 				case "/doc/image.png": Type = "image/png"; Body = "PNG"; break;
@@ -228,9 +228,13 @@ public class WebSearchTests : IDisposable
 		Assert.Empty(Search.Documents);
 		Assert.Contains(Search.Errors.ToArray(), e => ((string)e).Contains("Unknown ContentType [image/png]") && ((string)e).Contains("doc/image.png"));
 		Assert.Contains(Search.Errors.ToArray(), e => ((string)e).Contains("Web error") && ((string)e).Contains("doc/missing.html"));
+		// A link that is no address fails once, with one row.
+		Assert.Single(Search.Errors.ToArray(), e => ((string)e).Contains("[no-address]"));
+		// The rejected document's response was closed, and its connection with it.
+		Assert.Equal(0, ServicePointManager.FindServicePoint(new Uri(Base)).CurrentConnections);
 
-		ArrayList Documents = Rows("TrackingDocumentInfo", SearchID, 2);
-		Assert.Equal(2, Documents.Count);
+		ArrayList Documents = Rows("TrackingDocumentInfo", SearchID, 3);
+		Assert.Equal(3, Documents.Count);
 		foreach (Hashtable Row in Documents)
 			Assert.False((bool)Row["successfullyfetched"]);
 	}

@@ -127,8 +127,11 @@ namespace Search
 				{
 					lock(this)
 					{
+						// A download removed as stuck is no longer listed when it completes.
 						CurrentlyFetching.Remove(Result);
-						ResultList.RemoveAt(ResultList.IndexOfValue(Result));
+						int Index = ResultList.IndexOfValue(Result);
+						if (Index >= 0)
+							ResultList.RemoveAt(Index);
 					}
 				}
 			}
@@ -175,7 +178,7 @@ namespace Search
 						ResultList.Add(Token, Result);
 
 							// we don't want to take too many results into consideration
-						if (++ProcessedCount > MaxConsideredResults)
+						if (++ProcessedCount >= MaxConsideredResults)
 							break;
 					}
 				}

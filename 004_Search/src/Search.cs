@@ -170,10 +170,10 @@ namespace Search
 						{
 							sMessage += " - removing.";
 							m_RunningRequests[SourceIndex].RemoveAt(i);
-
-							Tracing.Broker.Write(new Tracing.SearchEntry(m_iID,
-								sMessage, Tracing.Severity.Warning));
 						}
+
+						Tracing.Broker.Write(new Tracing.SearchEntry(m_iID,
+							sMessage, Tracing.Severity.Warning));
 					}
 					else
 						i++;

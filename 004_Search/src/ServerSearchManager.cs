@@ -172,9 +172,9 @@ namespace Search
     {
       lock(m_Managers)
       {
-        // c counts managers in a row that had nothing to start; when a manager starts one, c is
-        // decremented so the pass keeps going. The loop ends when the limit is reached or every
-        // manager in a row had nothing queued.
+        // c counts managers in a row that had nothing to start; when a manager starts one, c
+        // starts again from 0 so the pass keeps going. The loop ends when the limit is reached or
+        // every manager in a row had nothing queued.
         for(int c=0; TotalOngoingSearches<MaxConcurrentSearches && c < m_Managers.Count; c++)
         {
           // The list can shrink between calls, so the cursor is wrapped before use.
@@ -182,7 +182,7 @@ namespace Search
             m_NextManager = 0;
 
           if((m_Managers[m_NextManager++] as ServerSearchManager).InternalInitiateNextSearch())
-            c--;
+            c = -1;
         }
       }
     }

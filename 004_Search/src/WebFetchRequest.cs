@@ -60,7 +60,9 @@ namespace Search
       Info.URL = URL;
 
       WebFetchRequest Fetcher = new WebFetchRequest(URL, Accept, RequestCookies, Callback, State, Info);
-      Fetcher.SubmitRequest();
+      // A request that could not be constructed has already reported its error.
+      if(!Fetcher.Aborted)
+        Fetcher.SubmitRequest();
     }
 
     private static int NextID = 0;
@@ -90,6 +92,7 @@ namespace Search
       }
       catch(Exception e)
       {
+        Aborted = true;
         Finished("Error while constructing web request", e);
       }
     }
@@ -289,6 +292,7 @@ namespace Search
           if(Response.ContentLength > MaximumContentLength)
           {
             String sError = String.Format("Content returned from [{0}] was too long ({1}Kb).", Response.ResponseUri, Response.ContentLength);
+            Response.Close();
             Finished(sError, null, Tracing.Severity.Warning);
             return;
           }
@@ -317,6 +321,7 @@ namespace Search
           {
             String sError = String.Format("Unknown ContentType [{0}] was returned from [{1}], despite our Accept header [{2}].", 
               Response.ContentType, Response.ResponseUri, String.Join(", ", Accept));
+            Response.Close();
             Finished(sError, null, Tracing.Severity.Warning);
           }
         }
