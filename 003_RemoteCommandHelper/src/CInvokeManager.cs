@@ -456,10 +456,7 @@ namespace RemoteCommandHelper
 					return;
 				}
 	
-				MemoryStream stream = new MemoryStream(ccd.m_Buf, 0, CCommandDescription.BinaryLen, false);
-				BinaryFormatter f = new BinaryFormatter();
-				f.Binder = new CAllowedTypesBinder(typeof(CCommandDescription));
-				CCommandDescription cd = (CCommandDescription)f.Deserialize(stream);
+				CCommandDescription cd = CCommandDescription.Deserialze(ccd.m_Buf);
 				ccd.m_iCommandSize = cd.CommandSize;
 				Int32 iStreamLen = Math.Min(cd.CommandSize, CReceiveCommandData.BufSize);
 				s.BeginReceive(ccd.m_Buf, 0, iStreamLen, 0, new System.AsyncCallback(OnCommandReceived), rc);
