@@ -24,7 +24,7 @@ namespace RemoteCommandHelper
 		public byte[] m_IV;
 		public UInt64 TotalBytesReceived = 0;
 
-		public RemotingConnectionData(RSACryptoServiceProvider rsa)
+		public RemotingConnectionData()
 		{
 			m_CommandQueue = new Queue();
 			m_Receivers = new ArrayList();
@@ -71,7 +71,7 @@ namespace RemoteCommandHelper
 			SetKeepAlive(s, true, 10000, 1000);
 
 			s.Blocking = true;
-			RemotingConnectionData rc = new RemotingConnectionData(new RSACryptoServiceProvider(1024));
+			RemotingConnectionData rc = new RemotingConnectionData();
 			RSACryptoServiceProvider rpKeyExchange = new RSACryptoServiceProvider(1024);
 			NetworkStream nStream = new NetworkStream(s);
 
@@ -148,9 +148,8 @@ namespace RemoteCommandHelper
 					}
 				}
 			}
-			catch (System.Exception e)
+			catch (System.Exception)
 			{
-				String s = e.Message;
 			}
 		}
 
@@ -281,13 +280,11 @@ namespace RemoteCommandHelper
 				CCommandData command = new CCommandData();
 				command.m_Arguments = args;
 				command.m_sMethodName = sMethodName;
-				MemoryStream memoryBuffer = new MemoryStream();
 				MemoryStream s2 = new MemoryStream();
 				BinaryFormatter f = new BinaryFormatter();
-				BinaryFormatter f2 = new BinaryFormatter();
 				MemoryStream m = EnCrypt(command, rc.m_Key, rc.m_IV, 128);
 				CCommandDescription cd = new CCommandDescription(0, System.Convert.ToInt32(m.Length));
-				f2.Serialize(s2, cd);	
+				f.Serialize(s2, cd);	
 				s2.Write(m.GetBuffer(), 0, (int)m.Length);
 				lock(rc)
 				{
@@ -306,7 +303,7 @@ namespace RemoteCommandHelper
 			{
 				HandleSocketError(e, rc);
 			}
-			catch(ObjectDisposedException e)
+			catch(ObjectDisposedException)
 			{
 			}
 		}
@@ -345,7 +342,7 @@ namespace RemoteCommandHelper
 			{
 				HandleSocketError(e, rc);
 			}
-			catch(ObjectDisposedException e)
+			catch(ObjectDisposedException)
 			{
 			}
 			catch(System.Exception e)
@@ -386,7 +383,7 @@ namespace RemoteCommandHelper
 			{
 				HandleSocketError(e, rc);
 			}
-			catch(ObjectDisposedException e)
+			catch(ObjectDisposedException)
 			{
 			}
 		}
@@ -437,8 +434,6 @@ namespace RemoteCommandHelper
 			Socket s = rc.m_s;
 			try
 			{
-				Boolean b = ar.CompletedSynchronously;
-				Boolean b2 = ar.IsCompleted;
 				CReceiveCommandData ccd = rc.m_CurrentCommandData;
 				Int32 iBytesReceived = s.EndReceive(ar);
 				if(iBytesReceived == 0)
@@ -465,7 +460,7 @@ namespace RemoteCommandHelper
 			{
 				HandleSocketError(e, rc);
 			}
-			catch(ObjectDisposedException e)
+			catch(ObjectDisposedException)
 			{
 			}
 			catch(System.Exception e)
@@ -495,7 +490,7 @@ namespace RemoteCommandHelper
 				rc.TotalBytesReceived += (ulong)iBytesReceived;
 			
 				ccd.m_Data.Write(ccd.m_Buf, 0, iBytesReceived);
-				if(ccd.m_Data.Position == (long)System.Convert.ToUInt32(ccd.m_iCommandSize))
+				if(ccd.m_Data.Position == System.Convert.ToUInt32(ccd.m_iCommandSize))
 				{
 					ccd.m_Data.Position = 0;
 					CCommandData c = (CCommandData)DeCrypt(ccd.m_Data, rc.m_Key, rc.m_IV, 128);
@@ -517,7 +512,7 @@ namespace RemoteCommandHelper
 			{
 				HandleSocketError(e, rc);
 			}
-			catch(ObjectDisposedException e)
+			catch(ObjectDisposedException)
 			{
 			}
 			catch(System.Exception e)
@@ -544,8 +539,8 @@ namespace RemoteCommandHelper
 			uint dummy = 0;
 			byte[] inOptionValues = new byte[System.Runtime.InteropServices.Marshal.SizeOf(dummy) * 3];
 			BitConverter.GetBytes((uint)(on ? 1 : 0)).CopyTo(inOptionValues, 0);
-			BitConverter.GetBytes((uint)time).CopyTo(inOptionValues, System.Runtime.InteropServices.Marshal.SizeOf(dummy));
-			BitConverter.GetBytes((uint)interval).CopyTo(inOptionValues, System.Runtime.InteropServices.Marshal.SizeOf(dummy) * 2);
+			BitConverter.GetBytes(time).CopyTo(inOptionValues, System.Runtime.InteropServices.Marshal.SizeOf(dummy));
+			BitConverter.GetBytes(interval).CopyTo(inOptionValues, System.Runtime.InteropServices.Marshal.SizeOf(dummy) * 2);
 
 			s.IOControl(IOControlCode.KeepAliveValues, inOptionValues, null);
 		}
