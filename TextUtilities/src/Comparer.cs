@@ -734,12 +734,10 @@ namespace TextUtilities
 			// GetCommonAreas relies on for AreaFlatCounter.
 			ArrayList ByLength = (ArrayList)FinalSequenceList.Clone();
 			ByLength.Sort();
-			ArrayList NotTooSmall = new ArrayList();
 			foreach ( CommonSequence CSeq in ByLength )
 			{
 				if ( ( CSeq.MasterLength > MinimumLength ) || ( CSeq.SuspectLength > MinimumLength))
 				{
-					NotTooSmall.Add(CSeq);
 					Output += DumpCommonSequence(CSeq);
 				}
 			}

@@ -35,8 +35,7 @@ namespace TextUtilities
 				// int.MaxValue makes Convert.ToInt32 throw.
 				stream.Seek(0, System.IO.SeekOrigin.Begin);
 				BinaryReader reader = new BinaryReader(stream);
-				byte[] bytes = new byte[stream.Length];
-				bytes = reader.ReadBytes(Convert.ToInt32(stream.Length));
+				byte[] bytes = reader.ReadBytes(Convert.ToInt32(stream.Length));
 
 				string fileExtention = Utils.General.MIME2Extension(mimeType);
 
@@ -46,7 +45,7 @@ namespace TextUtilities
 				string tempPath = System.IO.Path.GetTempPath() + "Viper" + System.IO.Path.DirectorySeparatorChar + DateTime.Now.ToString("dd-MM-yyyy") + System.IO.Path.DirectorySeparatorChar;
 				if (!(System.IO.Directory.Exists(tempPath))) System.IO.Directory.CreateDirectory(tempPath);
 
-				string fileName = tempPath + Guid.NewGuid().ToString("N") + "." + Utils.General.MIME2Extension(mimeType);
+				string fileName = tempPath + Guid.NewGuid().ToString("N") + "." + fileExtention;
 				int i=0;
 				// Makes up to 10 attempts with the same file name; after that an exception is
 				// thrown.

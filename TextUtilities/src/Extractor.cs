@@ -56,15 +56,15 @@ namespace TextUtilities
 		{
 			Text = sText;
 			//Call WordBreaker
-			IWordBreaker m_pWordBreaker;
+			IWordBreaker wordBreaker;
 			try
 			{
-				m_pWordBreaker = (IWordBreaker)new WordBreaker();
+				wordBreaker = (IWordBreaker)new WordBreaker();
 			}
 			catch (COMException)
 			{
 				//No WordBreaker found, WordBreaker for Windows Vista will be called as next variant
-				m_pWordBreaker = (IWordBreaker)new WordBreakerVista();
+				wordBreaker = (IWordBreaker)new WordBreakerVista();
 			}
 			
 			//Prepare for extraction
@@ -78,8 +78,8 @@ namespace TextUtilities
 			txtSource.awcBuffer=Text;
 			txtSource.iCur=0;
 			txtSource.iEnd=Text.Length;
-			m_pWordBreaker.Init(fQueryOnly, cwcBuffer, out fWordForms);
-			m_pWordBreaker.BreakText(ref txtSource, (IWordSink)wordSink, phraseSink);
+			wordBreaker.Init(fQueryOnly, cwcBuffer, out fWordForms);
+			wordBreaker.BreakText(ref txtSource, wordSink, phraseSink);
 
 			WordsMap = wordSink.WordsMap;
 			if (MasterWordForms == null)
@@ -139,11 +139,11 @@ namespace TextUtilities
 								if ( Text[j] == QuotationMarkPairs[k,0])
 								{
 									// Have to open new InternalQuotation instance
-									ArrayList z = InternalQuotations.Count == 0 ? Quotations :
+									ArrayList ParentQuotationList = InternalQuotations.Count == 0 ? Quotations :
 										((InternalQuotation)(InternalQuotations[InternalQuotations.Count-1])).QuotationList;
 									// A nested quotation records into its parent's QuotationList;
 									// top-level ones go straight to Quotations.
-									InternalQuotations.Add( new InternalQuotation(i, k, z ));
+									InternalQuotations.Add( new InternalQuotation(i, k, ParentQuotationList ));
 									break;
 								}
 							}
@@ -276,7 +276,7 @@ namespace TextUtilities
 			public void PutWord(int cwc, string pwcInBuf, int cwcSrcLen, int cwcSrcPos)
 			{
 				// Initializing stemmer
-				Stemmer.Init(255, out bool test); // Lowest wordform limitation to 255
+				Stemmer.Init(255, out _); // Lowest wordform limitation to 255
 
 				// 1) Extract word stem from the Unicode string
 				int Orthography = pwcInBuf.StartsWith("NN") && cwcSrcLen != cwc ? 2 : 0;
