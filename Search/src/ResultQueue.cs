@@ -240,8 +240,8 @@ namespace Search
 					float TotalRequestQueries = 0;
 					foreach(Result r in m_Results)
 					{
-						TotalRequestQueries += 1.0f / (float)r.ParentRequest.TotalResults;
-						TotalPlacement += 1.0f / (float)r.Position;
+						TotalRequestQueries += 1.0f / r.ParentRequest.TotalResults;
+						TotalPlacement += 1.0f / r.Position;
 					}
 					return (int)(TotalRequestQueries * 100 + TotalPlacement * 10);
 				}

@@ -184,7 +184,7 @@ namespace Search
         // DBNull.
         object RequestID = (Result.ParentRequest.Info == null || Result.ParentRequest.Info.ID == 0) ?
           (object)DBNull.Value :
-          (object)Result.ParentRequest.Info.ID;
+          Result.ParentRequest.Info.ID;
 
         ID = General.DataBase.ExecStoredProc("TrackingDocumentInfoSave", 
           RequestID,

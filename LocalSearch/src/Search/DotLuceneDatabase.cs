@@ -23,7 +23,7 @@ namespace Search
 		{
 			Error error = null;
 			try {
-				string[] fnames = DotLuceneAdaptor.Control.Search(m_IndexFolder, Request.Query.ToString(), 15);
+				string[] fnames = DotLuceneAdaptor.Control.Search(m_IndexFolder, Request.Query.ToString(), Request.MaxResultsNeeded);
 				Request.Results = new LocalResult[fnames.Length];
 				Request.TotalResults = fnames.Length;
 				for (int i=0; i<fnames.Length; i++) {
